@@ -39,7 +39,7 @@ public sealed class PlayerForm : Form
         StartPosition = FormStartPosition.Manual;
         // The form sees keys before its child controls.
         KeyPreview = true;
-        try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
         // komunikat offline (tło pozostaje czarne/ciemne, nie widać błędów)
         offline = new Label
