@@ -43,7 +43,8 @@ public sealed class PlayerTests
     private static string Log => Sandbox.LogText(AppConfig.BaseDir);
     private WebView2 Web => form.Controls.OfType<WebView2>().Single();
     private Label Offline => form.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Fill);
-    private System.Windows.Forms.Timer Retry => (System.Windows.Forms.Timer)typeof(PlayerForm).GetField("retry", Private)!.GetValue(form);
+    private T Field<T>(string name) => (T)typeof(PlayerForm).GetField(name, Private)!.GetValue(form);
+    private System.Windows.Forms.Timer Retry => Field<System.Windows.Forms.Timer>("retry");
 
     // Without a condition, it gives the message half a second to be handled.
     private void Message(string text, Func<bool>? until = null)
@@ -87,7 +88,7 @@ public sealed class PlayerTests
     [Fact]
     public void About_blank_loads_without_the_offline_notice() => Run(() =>
     {
-        Assert.True(Sandbox.Pump(() => (bool)typeof(PlayerForm).GetField("everLoaded", Private)!.GetValue(form)));
+        Assert.True(Sandbox.Pump(() => Field<bool>("everLoaded")));
         Assert.False(Offline.Visible);
     });
 
