@@ -65,6 +65,7 @@ public class SettingsTests
         Assert.True(Autostart.IsSet());
         Autostart.Set(false);
         Assert.False(Autostart.IsSet());
+        // An absent value is no error.
         Autostart.Set(false);
     }
 }
