@@ -147,8 +147,9 @@ public sealed class PlayerForm : Form
     {
         try
         {
+            // The flag flips only once the Run key has taken the change.
+            Autostart.Set(!cfg.Autostart);
             cfg.Autostart = !cfg.Autostart;
-            Autostart.Set(cfg.Autostart);
             cfg.Save();
         }
         catch (Exception ex) { Log.Write("autostart: błąd " + ex.Message); }
@@ -219,6 +220,7 @@ public sealed class PlayerForm : Form
     // ---------------------------------------------------------------- WebView2
     private async Task CreateWebAsync()
     {
+        WebView2? w = null;
         try
         {
             // The environment is created once and reused by every recreated control. Its user data
@@ -226,7 +228,7 @@ public sealed class PlayerForm : Form
             env ??= await CoreWebView2Environment.CreateAsync(null,
                 Path.Combine(AppConfig.BaseDir, "WebView2"),
                 new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required"));
-            var w = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.Black };
+            w = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.Black };
             // The new control goes on top of the offline label, and then the bar and hint are
             // raised above it.
             Controls.Add(w);
@@ -271,11 +273,15 @@ public sealed class PlayerForm : Form
         catch (Exception ex)
         {
             Log.Write("WebView2: błąd tworzenia — ponowię za 30 s: " + ex.Message);
+            // A control that failed to start is taken out, so retries don't stack them up.
+            if (w != null) { Controls.Remove(w); try { w.Dispose(); } catch { } }
             offline.Visible = true;
             offline.BringToFront();
             bar.BringToFront();
-            // Shows the notice, then retries creation through RecreateWeb after 30 s.
+            // Shows the notice, then retries creation through RecreateWeb after 30 s. When this runs
+            // inside a recreation, its guard is lifted first, or the retry would do nothing.
             await Task.Delay(30_000);
+            recreating = false;
             await RecreateWeb("błąd tworzenia");
         }
     }

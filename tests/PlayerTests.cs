@@ -28,15 +28,17 @@ public sealed class PlayerTests
                 Assert.True(Sandbox.Pump(() => Log.Contains("WebView2 gotowy")));
                 test();
             }
-            finally
-            {
-                // In the player the message loop ends with the form; here the thread goes on, so
-                // the form's timers must not.
-                foreach (var timer in typeof(PlayerForm).GetFields(Private).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
-                    ((IDisposable)timer.GetValue(form)).Dispose();
-            }
+            finally { StopTimers(); }
         }
     });
+
+    // In the player the message loop ends with the form; here the thread goes on, so the form's
+    // timers must not.
+    private void StopTimers()
+    {
+        foreach (var timer in typeof(PlayerForm).GetFields(Private).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
+            ((IDisposable)timer.GetValue(form)).Dispose();
+    }
 
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
@@ -148,5 +150,24 @@ public sealed class PlayerTests
         Assert.True(Sandbox.Pump(() => form.Controls.OfType<WebView2>().Any(w => w != old && w.CoreWebView2 != null), 10));
         Assert.True(old.IsDisposed);
         Assert.Contains("odtworzenie WebView2: awaria BrowserProcessExited", Log);
+    });
+
+    [Fact]
+    public void A_recreation_whose_browser_fails_to_start_tries_again() => Sandbox.OnUiThread(() =>
+    {
+        // A file where the browser's data folder goes makes creation fail, as a missing runtime does.
+        string data = Path.Combine(AppConfig.BaseDir, "WebView2");
+        File.WriteAllText(data, "");
+        using (form = new PlayerForm(cfg, startWindowed: true))
+        {
+            try
+            {
+                typeof(PlayerForm).GetMethod("RecreateWeb", Private)!.Invoke(form, ["awaria"]);
+                Assert.True(Sandbox.Pump(() => Log.Contains("błąd tworzenia —")));
+                File.Delete(data);
+                Assert.True(Sandbox.Pump(() => Log.Contains("WebView2 gotowy"), 40));
+            }
+            finally { StopTimers(); }
+        }
     });
 }
