@@ -249,7 +249,7 @@ public sealed class PlayerForm : Form
             s.IsPasswordAutosaveEnabled = false;
             s.UserAgent += " ZaltaFen/" + Program.Version;
 
-            // skróty: ChromeWebView przechwytuje Esc/F11 zanim dotrą do okna
+            // skróty: WebView2 przechwytuje Esc/F11 zanim dotrą do okna
             await c.AddScriptToExecuteOnDocumentCreatedAsync(
                 "window.addEventListener('keydown',function(e){var k=e.key;if(k==='Escape'||k==='F11'||(e.ctrlKey&&e.shiftKey&&(k==='Q'||k==='q'||k==='R'||k==='r'))){e.preventDefault();try{window.chrome.webview.postMessage('key:'+(e.ctrlKey?'c':'')+(e.shiftKey?'s':'')+':'+k)}catch(x){}}},true);");
             c.WebMessageReceived += OnWebMessage;
