@@ -329,9 +329,8 @@ public sealed class PlayerForm : Form
 
     private void OnNavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
     {
-        Uri? u;
         // A URI that can't be parsed is cancelled outright.
-        if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out u)) { e.Cancel = true; return; }
+        if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri? u)) { e.Cancel = true; return; }
         // && binds tighter than ||, so about:blank passes whatever its scheme. Everything else
         // must be https on exactly this host.
         bool allowed = u.Scheme == Uri.UriSchemeHttps

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Microsoft.Win32;
 
 namespace ZaltaFen;
 
@@ -32,9 +31,8 @@ internal static class Program
         }
 
         const string mutexName = @"Local\ZaltaFen.Single";
-        bool createdNew;
         // Held until Main returns. The Local\ prefix limits it to the current session.
-        using var mutex = new Mutex(true, mutexName, out createdNew);
+        using var mutex = new Mutex(true, mutexName, out bool createdNew);
         if (!createdNew)
         {
             Log.Write("start: druga instancja — kończę");
